@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -116,9 +115,9 @@ namespace Dronken_Kerstman
                     beer.pos = Beer.newPos(beer.tex.Width, beer.tex.Height);
                 }
                 // Dead only once Santa's whole rectangle lies outside the roof; partial overhang
-                // still counts as on the roof. The full texture width is used here, while the
-                // drawn frame is a third of it.
-                if (santa.pos.X > roof.pos.X + roof.tex.Width || santa.pos.X + santa.tex.Width < roof.pos.X || santa.pos.Y > roof.pos.Y + roof.tex.Height || santa.pos.Y + santa.tex.Height < roof.pos.Y)
+                // still counts as on the roof. Santa's width is taken as one frame, a third of the
+                // sheet, as drawn.
+                if (santa.pos.X > roof.pos.X + roof.tex.Width || santa.pos.X + santa.tex.Width / 3 < roof.pos.X || santa.pos.Y > roof.pos.Y + roof.tex.Height || santa.pos.Y + santa.tex.Height < roof.pos.Y)
                 {
                     dead = true;
                 }
