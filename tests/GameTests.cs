@@ -32,6 +32,14 @@ namespace Dronken_Kerstman.Tests
             updates++;
             updated(this);
         }
+
+        // MonoGame's streaming thread can start a disposed song's OpenAL source again, and the
+        // next Game's songs get that source: stopping the music first keeps it stopped.
+        protected override void Dispose(bool disposing)
+        {
+            MediaPlayer.Stop();
+            base.Dispose(disposing);
+        }
     }
 
     [Collection("Game")]
@@ -91,6 +99,7 @@ namespace Dronken_Kerstman.Tests
         {
             using (Played g = new Played())
             {
+                g.IsFixedTimeStep = false; // one Update a frame: no second can by chance
                 g.RunOneFrame();
                 Vector2 onSanta = g.santa.pos + new Vector2(4, 20);
                 g.beer.pos = onSanta;
@@ -188,9 +197,10 @@ namespace Dronken_Kerstman.Tests
             start.Environment["ALSOFT_DRIVERS"] = "null";
             using (Process game = Process.Start(start))
             {
-                // Escape is held 100 ms, so that an Update sees it down.
-                Xdotool("search --sync --onlyvisible --pid " + game.Id + " . windowfocus --sync key --delay 200 Escape");
+                // Escape is held until the game ends, so that an Update sees it down.
+                Xdotool("search --sync --onlyvisible --pid " + game.Id + " . windowfocus --sync keydown Escape");
                 bool ended = game.WaitForExit(20000);
+                Xdotool("keyup Escape");
                 if (!ended)
                     game.Kill();
                 Assert.True(ended);
