@@ -62,7 +62,7 @@ namespace Dronken_Kerstman
         public Game()
         {
             graphics = new GraphicsDeviceManager(this);
-            Content.RootDirectory = "BrireRo";
+            Content.RootDirectory = "Content";
         }
         protected override void Initialize()
         {
